@@ -638,7 +638,7 @@ internal class MainForm : Form
 
     private void PostWindowState()
     {
-        if (web.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsString(WindowState == FormWindowState.Maximized ? "win:max" : "win:normal");
+        if (web?.CoreWebView2 != null) web.CoreWebView2.PostWebMessageAsString(WindowState == FormWindowState.Maximized ? "win:max" : "win:normal");
     }
 
     protected override void OnResize(EventArgs e)

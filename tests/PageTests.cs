@@ -1,0 +1,45 @@
+using System.IO;
+using Xunit;
+
+// The page's side of jobs 1, 9 and 10 (shared/jobs.md), through the program as Program.Main joins it.
+public class PageTests
+{
+    [Fact]
+    public void Start_loads_the_page_and_answers_it()
+    {
+        using (var app = new Running())
+        {
+            Assert.Equal("win:normal", app.Ask("ready", "win:"));
+            Assert.True(File.Exists(Path.Combine(app.Data, "runtime", "WebView2Loader.dll")));
+        }
+    }
+
+    [Fact]
+    public void Only_the_page_is_served_and_the_browser_is_fenced()
+    {
+        int size = ((byte[])ProgramTests.Call(typeof(Program), "LoadPage")).Length;
+        using (var app = new Running())
+        {
+            Assert.Equal("200 " + size, app.Ask("fetch file:///vtvl-app/a.js", "2"));
+            Assert.Equal("403 0", app.Ask("fetch https://example.org/", "4"));
+            Assert.Equal("403 0", app.Ask("fetch http://example.org/x", "4"));
+            Assert.Equal("navigation cancelled: https://example.org/", app.Ask("navigate https://example.org/", "navigat"));
+            Assert.StartsWith("new window handled", app.Ask("open https://example.org/", "new window"));
+            Assert.Equal("permission MultipleAutomaticDownloads: Allow", app.Ask("permission MultipleAutomaticDownloads", "permission"));
+            Assert.Equal("permission Camera: Deny", app.Ask("permission Camera", "permission"));
+            Assert.Equal("menu: cut copy paste selectAll", app.Ask("menu", "menu"));
+        }
+    }
+
+    [Fact]
+    public void Window_follows_the_page()
+    {
+        using (var app = new Running())
+        {
+            app.Send("min");
+            Assert.Equal("win:normal", app.Expect("win:"));
+            app.Send("close");
+            Assert.True(app.Exited());
+        }
+    }
+}

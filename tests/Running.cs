@@ -1,0 +1,50 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+
+// The program built beside the tests, started as the README starts it, with a home folder of its own;
+// the WebView2 stand-in reads the page's actions from its standard input and prints what it is posted.
+sealed class Running : IDisposable
+{
+    public static readonly string Exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VTVL.exe");
+    private readonly Process process;
+    private readonly BlockingCollection<string> lines = new BlockingCollection<string>();
+    public readonly string Home = Path.Combine(Path.GetTempPath(), "vtvl-test-" + Guid.NewGuid().ToString("N"));
+    public string Data { get { return Path.Combine(Home, ".config", "VTVL"); } }
+
+    public Running(string args = "")
+    {
+        Directory.CreateDirectory(Home);
+        var si = new ProcessStartInfo("mono", "\"" + Exe + "\" " + args)
+        {
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+        };
+        si.EnvironmentVariables["HOME"] = Home;
+        si.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+        process = Process.Start(si);
+        process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
+        process.BeginOutputReadLine();
+    }
+
+    public void Send(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
+
+    // The next printed line that starts with the prefix; earlier lines are passed over.
+    public string Expect(string prefix)
+    {
+        string line;
+        while (lines.TryTake(out line, 30000)) if (line.StartsWith(prefix)) return line;
+        throw new TimeoutException("nothing printed that starts with " + prefix);
+    }
+
+    public string Ask(string line, string prefix) { Send(line); return Expect(prefix); }
+
+    public bool Exited() { return process.WaitForExit(30000); }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill();
+        process.WaitForExit();
+        Directory.Delete(Home, true);
+    }
+}
