@@ -36,6 +36,10 @@ public class PageTests
     {
         using (var app = new Running())
         {
+            Assert.Equal("win:max", app.Ask("max", "win:"));
+            Assert.Equal("win:max", app.Ask("ready", "win:"));
+            app.Send("drag");
+            Assert.Equal("win:normal", app.Ask("max", "win:"));
             app.Send("min");
             Assert.Equal("win:normal", app.Expect("win:"));
             app.Send("close");
