@@ -55,6 +55,7 @@ internal static class Program
         string dataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VTVL");
 
         string preArg = null;
+        foreach (string a in args) if (a.StartsWith("/DEST=", StringComparison.OrdinalIgnoreCase)) preArg = a.Substring(6);
         bool allowMulti = false;
 
         const string argGoc = "WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS";
