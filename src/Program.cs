@@ -20,8 +20,8 @@ internal static class Program
     public const string Title = "Kê khai VTVL 2.8.2";
 
     private static readonly List<string> marks = new List<string>();
-    public static void Mark(string name) { }
-    public static void FlushMarks(string dataRoot) { }
+    public static void Mark(string name) { marks.Add(name + "\t" + (int)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalMilliseconds + " ms"); }
+    public static void FlushMarks(string dataRoot) { File.WriteAllLines(Path.Combine(dataRoot, "marks.txt"), marks); }
 
     [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr h);
     [DllImport("user32.dll")] private static extern bool ShowWindow(IntPtr h, int cmd);

@@ -1,16 +1,21 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // The page's side of jobs 1, 9 and 10 (shared/jobs.md), through the program as Program.Main joins it.
 public class PageTests
 {
     [Fact]
-    public void Start_loads_the_page_and_answers_it()
+    public void Start_loads_the_page_answers_it_and_records_its_marks()
     {
         using (var app = new Running())
         {
             Assert.Equal("win:normal", app.Ask("ready", "win:"));
             Assert.True(File.Exists(Path.Combine(app.Data, "runtime", "WebView2Loader.dll")));
+            string[] marks = File.ReadAllLines(Path.Combine(app.Data, "marks.txt"));
+            Assert.All(marks, l => Assert.Matches(@"^[a-z-]+\t\d+ ms$", l));
+            Assert.Equal(new[] { "main", "tao-env", "truoc-form", "load", "giai-ma", "env", "controller", "nav-completed" },
+                marks.Select(l => l.Split('\t')[0]));
         }
     }
 
