@@ -20,7 +20,7 @@ internal class MainForm : Form
     private readonly WebView2 web;
     private readonly Splash splash;
     private bool nativeDrag = true;
-    private string updateBase = "https://app-site.example/";
+    private string updateBase = Environment.GetEnvironmentVariable("VTVL_UPDATE_BASE") ?? "https://app-site.example/";
     private Version currentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
     private string setupArgs = "";
     private bool updating;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
+using System.Text;
 
 // The program built beside the tests, started as the README starts it, with a home folder of its own;
 // the WebView2 stand-in reads the page's actions from its standard input and prints what it is posted.
@@ -13,21 +14,28 @@ sealed class Running : IDisposable
     public readonly string Home = Path.Combine(Path.GetTempPath(), "vtvl-test-" + Guid.NewGuid().ToString("N"));
     public string Data { get { return Path.Combine(Home, ".config", "VTVL"); } }
 
-    public Running(string args = "")
+    public Running(string args = "", string updateBase = null)
     {
         Directory.CreateDirectory(Home);
         var si = new ProcessStartInfo("mono", "\"" + Exe + "\" " + args)
         {
-            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            StandardOutputEncoding = new UTF8Encoding(false)
         };
         si.EnvironmentVariables["HOME"] = Home;
         si.EnvironmentVariables["XDG_CONFIG_HOME"] = Path.Combine(Home, ".config");
+        if (updateBase != null) si.EnvironmentVariables["VTVL_UPDATE_BASE"] = updateBase;
         process = Process.Start(si);
         process.OutputDataReceived += (s, e) => { if (e.Data != null) lines.Add(e.Data); };
         process.BeginOutputReadLine();
     }
 
-    public void Send(string line) { process.StandardInput.WriteLine(line); process.StandardInput.Flush(); }
+    public void Send(string line)
+    {
+        byte[] bytes = new UTF8Encoding(false).GetBytes(line + "\n");
+        process.StandardInput.BaseStream.Write(bytes, 0, bytes.Length);
+        process.StandardInput.BaseStream.Flush();
+    }
 
     // The next printed line that starts with the prefix; earlier lines are passed over.
     public string Expect(string prefix)

@@ -6,6 +6,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
@@ -164,6 +165,9 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
+        // The page's side speaks UTF-8 whatever the locale.
+        private static readonly TextWriter Out = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
+        private static readonly TextReader In = new StreamReader(Console.OpenStandardInput(), new UTF8Encoding(false));
         private static readonly string[] DefaultMenu = { "back", "forward", "reload", "saveAs", "print", "cut", "copy", "paste", "selectAll", "inspectElement" };
         private readonly SynchronizationContext ui;
         private readonly List<Regex> filters = new List<Regex>();
@@ -282,7 +286,7 @@ namespace Microsoft.Web.WebView2.Core
         private void ReadPage()
         {
             string line;
-            while ((line = Console.In.ReadLine()) != null)
+            while ((line = In.ReadLine()) != null)
             {
                 line = line.Trim();
                 if (line.Length == 0) continue;
@@ -312,6 +316,6 @@ namespace Microsoft.Web.WebView2.Core
 
         private void Raise<T>(EventHandler<T> handler, T e) { if (handler != null) handler(this, e); }
 
-        private static void Print(string s) { lock (Console.Out) { Console.Out.WriteLine(s); Console.Out.Flush(); } }
+        private static void Print(string s) { lock (Out) Out.WriteLine(s); }
     }
 }
