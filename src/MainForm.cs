@@ -50,6 +50,7 @@ internal class MainForm : Form
     private const string AutoSrc = "http://vtvl-nguon.invalid/";
     private const string AutoOut = "Da_sua_tu_dong";
     private const string QcOut = "Kiem_tra_loi";
+    private static readonly string Sep = Path.DirectorySeparatorChar.ToString();
 
     [DllImport("user32.dll")]
     private static extern int GetSystemMetrics(int i);
@@ -446,7 +447,7 @@ internal class MainForm : Form
     private void StartAuto(string root, List<string> found, string outName, string kind)
     {
         string fullRoot = Path.GetFullPath(root);
-        string prefix = fullRoot.EndsWith("\\") ? fullRoot : fullRoot + "\\";
+        string prefix = fullRoot.EndsWith(Sep) ? fullRoot : fullRoot + Sep;
         string outDir = Path.Combine(fullRoot, outName);
         int n = 2;
         // The output folder is not created here. Only a free name is chosen, such as
@@ -476,8 +477,8 @@ internal class MainForm : Form
         try
         {
             string full = Path.GetFullPath(path);
-            string prefix = autoRoot.EndsWith("\\") ? autoRoot : autoRoot + "\\";
-            // The trailing backslash in the prefix keeps C:\Data2 from counting as inside C:\Data.
+            string prefix = autoRoot.EndsWith(Sep) ? autoRoot : autoRoot + Sep;
+            // The trailing separator in the prefix keeps C:\Data2 from counting as inside C:\Data.
             // A path already listed is appended again and gets a new id.
             if (!full.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) || !File.Exists(full)) return -1;
             List<string> l = new List<string>(autoFiles); l.Add(full); autoFiles = l.ToArray();
@@ -534,11 +535,11 @@ internal class MainForm : Form
     private string BatchTarget(string name)
     {
         string root = Path.GetFullPath(batchDir);
-        string prefix = root.EndsWith("\\") ? root : root + "\\";
+        string prefix = root.EndsWith(Sep) ? root : root + Sep;
         string sub = Path.GetFullPath(Path.Combine(root, batchSub));
         // A sub-path that resolves outside batchDir, such as "..\x", falls back to the root.
-        // Adding "\\" lets a sub equal to the root pass the check.
-        if (!(sub + "\\").StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) sub = root;
+        // Adding the separator lets a sub equal to the root pass the check.
+        if (!(sub + Sep).StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) sub = root;
         Directory.CreateDirectory(sub);
         string path = Path.Combine(sub, name);
         int n = 2;

@@ -3,6 +3,10 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
+using System.Threading;
+
+// One program at a time on the display, so that a click lands on the dialog it is meant for.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 // The program built beside the tests, started as the README starts it, with a home folder of its own;
 // the WebView2 stand-in reads the page's actions from its standard input and prints what it is posted.
@@ -46,6 +50,26 @@ sealed class Running : IDisposable
     }
 
     public string Ask(string line, string prefix) { Send(line); return Expect(prefix); }
+
+    // Answers the folder dialog as a person would: clicks the home folder ("Personal"), then OK.
+    public void ChooseHomeFolder()
+    {
+        string dialog = Xdotool("search --sync --onlyvisible --name \"Browse For Folder\"").Split('\n')[0];
+        Thread.Sleep(500);
+        Xdotool("mousemove --window " + dialog + " 101 86 click 1");
+        Thread.Sleep(300);
+        Xdotool("mousemove --window " + dialog + " 175 296 click 1");
+    }
+
+    private static string Xdotool(string args)
+    {
+        using (Process p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+        {
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+    }
 
     public bool Exited() { return process.WaitForExit(30000); }
 
