@@ -12,7 +12,7 @@ public class FolderTests : IDisposable
     public void Dispose() { Directory.Delete(dest, true); }
 
     [Fact]
-    public void Dest_switch_takes_the_batch_destination_and_downloads_without_a_dialog()
+    public void Batch_destination_and_downloads_go_to_the_dest_switch_else_to_the_dialog()
     {
         int size = ((byte[])ProgramTests.Call(typeof(Program), "LoadPage")).Length;
         using (var app = new Running("\"/DEST=" + dest + "\""))
@@ -21,6 +21,12 @@ public class FolderTests : IDisposable
             string saved = Path.Combine(dest, "out.html");
             Assert.Equal("saved:" + saved, app.Ask("download file:///vtvl-app/x out.html", "saved:"));
             Assert.Equal(size, new FileInfo(saved).Length);
+        }
+        using (var app = new Running())
+        {
+            app.Send("batch-dest");
+            app.ChooseHomeFolder();
+            Assert.Equal("batch-dest:" + app.Home, app.Expect("batch-dest"));
         }
     }
 
