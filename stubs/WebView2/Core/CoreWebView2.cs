@@ -204,6 +204,7 @@ namespace Microsoft.Web.WebView2.Core
 
         private async Task NavigateAsync(string uri)
         {
+            await Task.Yield(); // like the runtime, Navigate returns before the navigation starts
             var start = new CoreWebView2NavigationStartingEventArgs(uri);
             Raise(NavigationStarting, start);
             if (start.Cancel) { Print("navigation cancelled: " + uri); return; }
