@@ -63,7 +63,7 @@ sealed class Running : IDisposable
 
     private static string Xdotool(string args)
     {
-        using (Process p = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false, RedirectStandardOutput = true }))
+        using (Process p = Process.Start(new ProcessStartInfo("timeout", "30 xdotool " + args) { UseShellExecute = false, RedirectStandardOutput = true }))
         {
             string output = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
