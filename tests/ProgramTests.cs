@@ -26,7 +26,8 @@ public class ProgramTests : IDisposable
         using (var s = typeof(Program).Assembly.GetManifestResourceStream("app.bin"))
         using (var ms = new MemoryStream()) { s.CopyTo(ms); blob = ms.ToArray(); }
         byte[] exe = File.ReadAllBytes(typeof(Program).Assembly.Location);
-        int at = Enumerable.Range(0, exe.Length - blob.Length).First(i => exe.Skip(i).Take(blob.Length).SequenceEqual(blob));
+        Encoding bytewise = Encoding.GetEncoding("iso-8859-1");
+        int at = bytewise.GetString(exe).IndexOf(bytewise.GetString(blob), StringComparison.Ordinal);
         exe[at + 60] ^= 1;
         Assert.Throws<InvalidDataException>(() => Call(Assembly.Load(exe).GetType("Program"), "LoadPage"));
     }
