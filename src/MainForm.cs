@@ -683,7 +683,7 @@ internal class MainForm : Form
         {
             // LParam packs screen coordinates as signed 16-bit values. The short casts keep
             // negative coordinates on monitors left of or above the primary.
-            int xy = m.LParam.ToInt32();
+            int xy = unchecked((int)m.LParam.ToInt64());
             Point p = PointToClient(new Point((short)(xy & 0xFFFF), (short)((xy >> 16) & 0xFFFF)));
             int b = HTTOP;
             bool left = p.X < EDGE, right = p.X >= ClientSize.Width - EDGE, top = p.Y < EDGE, bottom = p.Y >= ClientSize.Height - EDGE;

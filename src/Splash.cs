@@ -33,7 +33,8 @@ internal class Splash : Control
 
         int iconSize = (int)(44 * dpi);
         // The 256-pixel icon image keeps the doubled center icon sharp.
-        using (Icon ico = new Icon(Icon.ExtractAssociatedIcon(Application.ExecutablePath), 256, 256))
+        using (Icon assoc = Icon.ExtractAssociatedIcon(Application.ExecutablePath))
+        using (Icon ico = new Icon(assoc, 256, 256))
         using (Bitmap bmp = ico.ToBitmap())
         {
             g.InterpolationMode = InterpolationMode.HighQualityBicubic;
