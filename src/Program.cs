@@ -54,14 +54,13 @@ internal static class Program
 
         string dataRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VTVL");
 
-        string preArg = null;
-        foreach (string a in args) if (a.StartsWith("/DEST=", StringComparison.OrdinalIgnoreCase)) preArg = a.Substring(6);
+        string saveDir = null;
+        foreach (string a in args) if (a.StartsWith("/DEST=", StringComparison.OrdinalIgnoreCase)) saveDir = a.Substring(6);
         bool allowMulti = false;
 
-        const string argGoc = "WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS";
         // Clearing these process variables keeps outside overrides from changing which runtime,
         // data folder, channel or switches WebView2 picks up.
-        Environment.SetEnvironmentVariable(argGoc, null);
+        Environment.SetEnvironmentVariable("WEBVIEW2_ADDITIONAL_BROWSER_ARGUMENTS", null);
         Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null);
         Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", null);
         Environment.SetEnvironmentVariable("WEBVIEW2_RELEASE_CHANNEL_PREFERENCE", null);
@@ -98,7 +97,7 @@ internal static class Program
         var pageTask = Task.Run(() => LoadPage());
 
         Mark("truoc-form");
-        Application.Run(new MainForm(dataRoot, preArg, pageTask, envTask, Title));
+        Application.Run(new MainForm(dataRoot, saveDir, pageTask, envTask, Title));
         if (mutex != null) mutex.ReleaseMutex();
     }
 
