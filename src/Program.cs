@@ -56,7 +56,6 @@ internal static class Program
 
         string saveDir = null;
         foreach (string a in args) if (a.StartsWith("/DEST=", StringComparison.OrdinalIgnoreCase)) saveDir = a.Substring(6);
-        bool allowMulti = false;
 
         // Clearing these process variables keeps outside overrides from changing which runtime,
         // data folder, channel or switches WebView2 picks up.
@@ -64,10 +63,10 @@ internal static class Program
         Environment.SetEnvironmentVariable("WEBVIEW2_BROWSER_EXECUTABLE_FOLDER", null);
         Environment.SetEnvironmentVariable("WEBVIEW2_USER_DATA_FOLDER", null);
         Environment.SetEnvironmentVariable("WEBVIEW2_RELEASE_CHANNEL_PREFERENCE", null);
-        bool createdNew = true;
+        bool createdNew;
         // The named mutex is owned on creation; createdNew is false when another copy already
         // holds it.
-        Mutex mutex = allowMulti ? null : new Mutex(true, "VTVL_VKS_MotPhienBan", out createdNew);
+        Mutex mutex = new Mutex(true, "VTVL_VKS_MotPhienBan", out createdNew);
         if (!createdNew)
         {
             FocusOther();
@@ -98,7 +97,7 @@ internal static class Program
 
         Mark("truoc-form");
         Application.Run(new MainForm(dataRoot, saveDir, pageTask, envTask, Title));
-        if (mutex != null) mutex.ReleaseMutex();
+        mutex.ReleaseMutex();
     }
 
     public static void RuntimeMissing()
