@@ -74,7 +74,7 @@ internal class MainForm : Form
         this.pageTask = pageTask;
         this.envTask = envTask;
         Text = title;
-        Icon = System.Drawing.Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath);
+        Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath);
         BackColor = Color.FromArgb(207, 212, 219);
 
         Rectangle work = Screen.PrimaryScreen.WorkingArea;
@@ -117,9 +117,8 @@ internal class MainForm : Form
                 Setup(env);
                 // The splash hides on the first completed navigation, and the startup marks are
                 // flushed then.
-                EventHandler<CoreWebView2NavigationCompletedEventArgs> navDone = (s2, e2) => { Program.Mark("nav-completed"); splash.Visible = false; Program.FlushMarks(dataRoot); };
-                web.CoreWebView2.NavigationCompleted += navDone;
-                web.CoreWebView2.Navigate("file:///vtvl-app/index.html");
+                web.CoreWebView2.NavigationCompleted += (s2, e2) => { Program.Mark("nav-completed"); splash.Visible = false; Program.FlushMarks(dataRoot); };
+                web.CoreWebView2.Navigate(PageRoot + "index.html");
             }
             catch (Exception ex)
             {
@@ -247,8 +246,7 @@ internal class MainForm : Form
             // The 10-second cap sits on top of the 6-second request timeouts. A timed-out fetch
             // keeps running in the background and its result is ignored.
             if (await Task.WhenAny(work, Task.Delay(10000)) != work) throw new TimeoutException("hết thời gian chờ");
-            string rawText = await work;
-            string text = rawText;
+            string text = await work;
             Match m = Regex.Match(text, @"^\s*(\d+)\.(\d+)\.(\d+)");
             if (!m.Success) throw new InvalidDataException("tệp version.txt không đúng dạng");
             Version remote = new Version(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value), int.Parse(m.Groups[3].Value));
