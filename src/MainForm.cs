@@ -25,7 +25,7 @@ internal class MainForm : Form
     private string setupArgs = "";
     private bool updating;
     private string autoRoot;
-    private static readonly string[] OutDirs = { "Da_sua_tu_dong", "Kiem_tra_loi", "Ban_cuoi", "Can_sua_tay" };
+    private static readonly string[] OutDirs = { AutoOut, QcOut, "Ban_cuoi", "Can_sua_tay" };
     private string[] autoFiles = new string[0];
     private string batchDir;
     private string batchSub = "";
