@@ -683,12 +683,12 @@ internal class MainForm : Form
             // negative coordinates on monitors left of or above the primary.
             int xy = unchecked((int)m.LParam.ToInt64());
             Point p = PointToClient(new Point((short)(xy & 0xFFFF), (short)((xy >> 16) & 0xFFFF)));
-            int b = HTTOP;
+            int corner = 12;
             bool left = p.X < EDGE, right = p.X >= ClientSize.Width - EDGE, top = p.Y < EDGE, bottom = p.Y >= ClientSize.Height - EDGE;
-            if ((top && p.X < b) || (left && p.Y < b)) { m.Result = (IntPtr)HTTOPLEFT; return; }
-            if ((top && p.X >= ClientSize.Width - b) || (right && p.Y < b)) { m.Result = (IntPtr)HTTOPRIGHT; return; }
-            if ((bottom && p.X < b) || (left && p.Y >= ClientSize.Height - b)) { m.Result = (IntPtr)HTBOTTOMLEFT; return; }
-            if ((bottom && p.X >= ClientSize.Width - b) || (right && p.Y >= ClientSize.Height - b)) { m.Result = (IntPtr)HTBOTTOMRIGHT; return; }
+            if ((top && p.X < corner) || (left && p.Y < corner)) { m.Result = (IntPtr)HTTOPLEFT; return; }
+            if ((top && p.X >= ClientSize.Width - corner) || (right && p.Y < corner)) { m.Result = (IntPtr)HTTOPRIGHT; return; }
+            if ((bottom && p.X < corner) || (left && p.Y >= ClientSize.Height - corner)) { m.Result = (IntPtr)HTBOTTOMLEFT; return; }
+            if ((bottom && p.X >= ClientSize.Width - corner) || (right && p.Y >= ClientSize.Height - corner)) { m.Result = (IntPtr)HTBOTTOMRIGHT; return; }
             if (left) { m.Result = (IntPtr)HTLEFT; return; }
             if (right) { m.Result = (IntPtr)HTRIGHT; return; }
             if (top) { m.Result = (IntPtr)HTTOP; return; }
