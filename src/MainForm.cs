@@ -398,17 +398,14 @@ internal class MainForm : Form
 
     private void PickAutoDir(string outName, string kind, string title)
     {
-        string root = null;
-        if (root == null)
+        string root;
+        using (FolderBrowserDialog dlg = new FolderBrowserDialog())
         {
-            using (FolderBrowserDialog dlg = new FolderBrowserDialog())
-            {
-                dlg.Description = title;
-                dlg.ShowNewFolderButton = false;
-                if (lastAutoRoot != null) dlg.SelectedPath = lastAutoRoot;
-                if (dlg.ShowDialog(this) != DialogResult.OK) return;
-                root = lastAutoRoot = dlg.SelectedPath;
-            }
+            dlg.Description = title;
+            dlg.ShowNewFolderButton = false;
+            if (lastAutoRoot != null) dlg.SelectedPath = lastAutoRoot;
+            if (dlg.ShowDialog(this) != DialogResult.OK) return;
+            root = lastAutoRoot = dlg.SelectedPath;
         }
         // The scan runs on a worker thread. StartAuto runs back on the UI thread because it posts
         // to WebView2.
