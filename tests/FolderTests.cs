@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// Folders and files, jobs 8 and 12 to 20 (shared/jobs.md).
+// Folders and files: batch destinations, scans, serving and downloads.
 public class FolderTests : IDisposable
 {
     private readonly string dest = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vtvl-dest-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -2,7 +2,7 @@ using System.IO;
 using System.Linq;
 using Xunit;
 
-// The page's side of jobs 1, 9 and 10 (shared/jobs.md), through the program as Program.Main joins it.
+// Start, page serving and blocking, and the window, through the program as Program.Main joins it.
 public class PageTests
 {
     [Fact]

@@ -7,7 +7,7 @@ using System.Net.Sockets;
 using System.Threading;
 using Xunit;
 
-// Updates, jobs 21 and 22 (shared/jobs.md), against an update site served on 127.0.0.1.
+// Update checks and installs, against an update site served on 127.0.0.1.
 public class UpdateTests : IDisposable
 {
     private readonly string site = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vtvl-site-" + Guid.NewGuid().ToString("N"))).FullName;
